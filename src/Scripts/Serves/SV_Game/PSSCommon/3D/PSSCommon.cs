@@ -1,0 +1,58 @@
+using System.Collections.Generic;
+using Sce.PlayStation.Core;
+using Sce.PlayStation.Core.Environment;
+using Sce.PlayStation.Core.Graphics;
+using Sce.PlayStation.Core.Imaging;
+using Sce.PlayStation.Core.Input;
+
+namespace PSSCommon
+{
+public struct VertexPCNT
+{
+	public Vector3	Position;
+	public uint		Colour;
+	public Vector3	Normal;
+	public Vector2	TexCoords0;
+
+	public static HSVertexFormat	Format = HSVertexFormat.Position_Float | HSVertexFormat.Colour_U32 | HSVertexFormat.TexCoords0_Float | HSVertexFormat.Normal_Float;
+
+}
+
+public class ProfileTimer
+{
+
+public static bool dumpProfilesToConsole = false;
+
+public string Name;
+
+	public static List<ProfileTimer>	allTimers = new List<ProfileTimer>();
+private System.Diagnostics.Stopwatch	Timer = new System.Diagnostics.Stopwatch();
+private int								TotalHits = 0;
+private int								CycleCount = 30;
+public float							averageTimeInMS;
+
+	public ProfileTimer( string name )
+	{
+		Name = name;
+		allTimers.Add( this );
+	}
+
+	public ProfileTimer( string name, int cycle_count )
+	{
+		Name = name;
+		CycleCount = cycle_count;
+		allTimers.Add( this );
+	}
+
+	public void Start()
+	{
+	}
+
+	public void Stop()
+	{
+	}
+
+
+}
+
+} // namespace PSSCommon
