@@ -76,6 +76,7 @@ namespace PSSCommon
             // Find world-space centre point and half-diagonal of each bounding box.
             Sce.PlayStation.Core.Vector3 a_centre = a_matrix.TransformPoint((a_min_bounds + a_max_bounds) * 0.5f);
             Sce.PlayStation.Core.Vector3 b_centre = b_matrix.TransformPoint((b_min_bounds + b_max_bounds) * 0.5f);
+            a_matrix = a_matrix.Transpose(); b_matrix = b_matrix.Transpose();    // so that the rows read below are each box's axes
 
             float[] a_extents = new float[3];
             float[] b_extents = new float[3];

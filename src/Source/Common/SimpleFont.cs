@@ -221,7 +221,7 @@ namespace PSSCommon
             }
         }
 
-        public void DrawText(string message, float x, float y, float z, uint colour, float scale, float aspect)
+        public void DrawText(string message, float x, float y, float z = 0f, uint colour = 0xffffffff, float scale = 1f, float aspect = 1f)
         {
             this.DrawText(Matrix4.Identity, message, x, y, z, colour, scale, aspect);
         }

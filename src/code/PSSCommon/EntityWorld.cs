@@ -169,7 +169,7 @@ namespace PSSCommon
 			addQueue.Clear();
 		}
 		
-		public void Render(bool renderDirtyOnly, bool clearTarget)
+		public void Render(bool renderDirtyOnly = false, bool clearTarget = false)
 		{
 			if (simpleRenderingMode) {
 				foreach (Entity entity in AllRenderableEntities) {
