@@ -1,0 +1,35 @@
+using System;
+using System.IO;
+using Sce.PlayStation.Core.Graphics;
+using PSSCommon;
+using Xunit;
+
+// The library keeps static state (renderer, active scene, camera, asset set, touches): run tests one at a time
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace PSSCommon.Tests
+{
+	static class Setup
+	{
+		// A fresh 960x544 context with the shaders and drawing tools loaded, landscape, no scene or camera
+		public static GraphicsContext Graphics()
+		{
+			Renderer.Context = null;
+			DisplayManager.Orientation = DisplayManager.DeviceOrientation.Landscape;
+			DisplayManager.IsSimulatorFakePortraitMode = false;
+			HSSystem.Init();
+			HSScene.SetActiveScene(null);
+			if (Camera.GetActiveCamera() != null)
+				Camera.GetActiveCamera().Deactivate();
+			return Renderer.Context;
+		}
+
+		// A new empty folder for files a test writes
+		public static string TempDir()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "pssc-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(dir);
+			return dir;
+		}
+	}
+}
