@@ -46,10 +46,23 @@ public float							averageTimeInMS;
 
 	public void Start()
 	{
+		Timer.Start();
 	}
 
 	public void Stop()
 	{
+		Timer.Stop();
+		TotalHits++;
+		if( TotalHits >= CycleCount )
+		{
+			averageTimeInMS = (float)Timer.Elapsed.TotalMilliseconds / TotalHits;
+			if( dumpProfilesToConsole )
+			{
+				System.Console.WriteLine( Name + ": " + averageTimeInMS + "ms" );
+			}
+			TotalHits = 0;
+			Timer.Reset();
+		}
 	}
 
 
