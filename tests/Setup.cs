@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Sce.PlayStation.Core.Graphics;
 using PSSCommon;
 using Xunit;
@@ -22,6 +23,12 @@ namespace PSSCommon.Tests
 			if (Camera.GetActiveCamera() != null)
 				Camera.GetActiveCamera().Deactivate();
 			return Renderer.Context;
+		}
+
+		// The stand-in's program behind a library shader, to read what it was given
+		public static ShaderProgram ProgramOf(Shader shader)
+		{
+			return (ShaderProgram)typeof(Shader).GetField("PSSShader", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(shader);
 		}
 
 		// A new empty folder for files a test writes

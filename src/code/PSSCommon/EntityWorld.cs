@@ -369,7 +369,7 @@ namespace PSSCommon
 					
 					bool handled = false;
 					foreach (TouchedEntityData obj in touchedEntities) {
-						if (obj.touchedEntity.NotifyInitialTouch(t) == false) {
+						if (obj.touchedEntity.NotifyInitialTouch(t)) {
 							// if any actor responds to this notification, then we have indeed handled the touch
 							handled = true;
 							break;
