@@ -31,6 +31,13 @@ namespace PSSCommon.Tests
 			return (ShaderProgram)typeof(Shader).GetField("PSSShader", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(shader);
 		}
 
+		// A copy of the blank 16x8 PNG under the given path
+		public static string Png(string path)
+		{
+			File.Copy("/Application/blank16x8.png", path, true);
+			return path;
+		}
+
 		// A new empty folder for files a test writes
 		public static string TempDir()
 		{
