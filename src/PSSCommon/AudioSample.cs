@@ -36,8 +36,9 @@ namespace PSSCommon
 			if (PSSSound != null)
 			{
 				PSSSound.Dispose();
+				PSSSound = null;
+				TotalMemoryUsed -= MemoryUsed;
 			}
-			TotalMemoryUsed -= MemoryUsed;
 		}
 		
 		public static AudioSample LoadFromWAV(string filename)
