@@ -90,8 +90,10 @@ namespace PSSCommon.Tests
 			AudioInstance plain = sample.PlayOneShot(0.5f);
 			Assert.True(plain.IsPlaying());
 			Assert.Equal(SoundStatus.Stopped, Player(plain).Status);
+			plain.PlaybackRate = 1.5f;
 			AudioManager.EffectVolume = 0.5f;
 			AudioManager.Update();
+			Assert.Equal(1.5f, Player(plain).PlaybackRate);
 			AudioManager.EffectVolume = 1.0f;
 			Assert.Equal(SoundStatus.Playing, Player(plain).Status);
 			Assert.Equal(0.25f, Player(plain).Volume);

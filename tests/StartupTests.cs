@@ -36,6 +36,20 @@ namespace PSSCommon.Tests
 				if (f.FieldType == typeof(Shader))
 					Assert.NotNull(f.GetValue(null));
 			Assert.Same(Shaders.Standard3D, Shader.ActiveShader);
+			int loaded = 0;
+			Shaders.LoadOtherShaders(() => loaded++);
+			Assert.Equal(16, loaded);
+
+			HSSystem.SetExtraBuildID("branch");
+			Assert.EndsWith(" (branch)", HSSystem.BuildIdentifier);
+			Assert.ThrowsAny<Exception>(() => HSSystem.SetExtraBuildID("late"));
+
+			Renderer.lockTo30FPS = true;
+			Renderer.RenderFrame();
+			System.Diagnostics.Stopwatch frame = System.Diagnostics.Stopwatch.StartNew();
+			Renderer.RenderFrame();
+			Renderer.lockTo30FPS = false;
+			Assert.True(frame.ElapsedMilliseconds >= 16);
 		}
 
 		[Fact]
@@ -90,6 +104,22 @@ namespace PSSCommon.Tests
 			program = Renderer.Context.ShaderProgram;
 			Assert.True(program.UniformValues.ContainsKey("ViewWorld2DMat"));
 			Assert.False(program.UniformValues.ContainsKey("ProjectionViewWorldMat"));
+
+			DisplayManager.Orientation = DisplayManager.DeviceOrientation.Portrait;
+			RenderStateManager.SetDefault2DTransforms(544, 960);
+			DisplayManager.Orientation = DisplayManager.DeviceOrientation.Landscape;
+			Assert.Equal(Matrix4.RotationZ(-(float)Math.PI / 2) * Matrix4.Ortho(0, 543, 959, 0, 0, -1), RenderStateManager.GetViewMatrix2D());
+			RenderStateManager.SetAdditiveBlending();
+			Assert.Equal(BlendFuncFactor.One, Renderer.Context.BlendDestination);
+			RenderStateManager.SetNormalBlending();
+			Assert.Equal(BlendFuncFactor.OneMinusSrcAlpha, Renderer.Context.BlendDestination);
+			RenderStateManager.EnableForceZWrite();
+			Assert.Equal(DepthFuncMode.Always, Renderer.Context.DepthFunc);
+			RenderStateManager.SetDepthWrite(false);
+			Assert.Equal(DepthFuncMode.LEqual, Renderer.Context.DepthFunc);
+			Assert.False(Renderer.Context.DepthWrite);
+			RenderStateManager.DisableDepthTest();
+			Assert.DoesNotContain(EnableMode.DepthTest, Renderer.Context.EnabledModes);
 
 			Shader own = Shader.LoadFromFile("TestShader");
 			Assert.True(own.HasUniform(Shader.ShaderUniform.WorldMat));
