@@ -128,11 +128,6 @@ namespace PSSCommon.Tests
 			Assert.Null(set.GetNamedAsset<HSTexture>(set.Dir + "/unnamed.png"));
 		}
 
-		static void Near(Vector3 expected, Vector3 actual)
-		{
-			Assert.True((expected - actual).Length() < 0.001f, "expected " + expected + ", got " + actual);
-		}
-
 		[Fact]
 		public void CollisionTestsFindHitsAndMisses()
 		{
@@ -152,16 +147,16 @@ namespace PSSCommon.Tests
 			Vector2 uv;
 			float depth;
 			Assert.True(CollisionUtils.TestSphereWithTriangle(a, b, c, new Vector3(1, 2, 0.25f), 1, out point, out uv, out depth));
-			Near(new Vector3(1, 2, 0), point);
+			Setup.Near(new Vector3(1, 2, 0), point);
 			Assert.Equal(0.25f, uv.X, 4);
 			Assert.Equal(0.5f, uv.Y, 4);
 			Assert.Equal(0.75f, depth, 4);
 			Assert.True(CollisionUtils.TestSphereWithTriangle(a, b, c, new Vector3(3, 3, 0), 2, out point, out uv, out depth));
-			Near(new Vector3(2, 2, 0), point);	// closest on the long edge
+			Setup.Near(new Vector3(2, 2, 0), point);	// closest on the long edge
 			Assert.False(CollisionUtils.TestSphereWithTriangle(a, b, c, new Vector3(6, 0, 0), 1, out point, out uv, out depth));
 
 			Assert.Equal(0.5f, CollisionUtils.TestRayWithTriangle(new Vector3(1, 2, 1), new Vector3(1, 2, -1), a, b, c, Vector3.UnitZ, out point, out uv), 4);
-			Near(new Vector3(1, 2, 0), point);
+			Setup.Near(new Vector3(1, 2, 0), point);
 			Assert.Equal(0.25f, uv.X, 4);
 			Assert.Equal(0.5f, uv.Y, 4);
 			Assert.Equal(-1.0f, CollisionUtils.TestRayWithTriangle(new Vector3(1, 2, 1), new Vector3(2, 2, 1), a, b, c, Vector3.UnitZ, out point, out uv));

@@ -8,11 +8,6 @@ namespace PSSCommon.Tests
 {
 	public class LightingTests
 	{
-		static void Near(Vector3 expected, Vector3 actual)
-		{
-			Assert.True((expected - actual).Length() < 0.001f, "expected " + expected + ", got " + actual);
-		}
-
 		[Fact]
 		public void LightSetupTakesTheWorldsLights()
 		{
@@ -32,15 +27,15 @@ namespace PSSCommon.Tests
 			Assert.Equal(0xFF112233, setup.AmbientCol);
 			Assert.Equal(new uint[] { 0xFF0000FF, 0xFFFF0000 }, setup.DirLightCol);
 			Assert.Equal(0xFF00FF00, setup.DirLightSpecularCol[0]);
-			Near(Vector3.UnitZ, setup.DirLightDir[0]);
-			Near(Vector3.UnitY, setup.DirLightDir[1]);
+			Setup.Near(Vector3.UnitZ, setup.DirLightDir[0]);
+			Setup.Near(Vector3.UnitY, setup.DirLightDir[1]);
 
 			// CreateDir's direction comes back reversed, whatever it is
 			foreach (Vector3 d in new[] { new Vector3(0, -3, 0), new Vector3(1, 1, 1), new Vector3(0, 0, 1) })
 			{
 				EntityWorld one = new EntityWorld();
 				one.Add(Light.CreateDir(d, 0xFFFFFFFF));
-				Near(-d.Normalize(), LightManager.GetLightSetup(one, Vector3.Zero).DirLightDir[0]);
+				Setup.Near(-d.Normalize(), LightManager.GetLightSetup(one, Vector3.Zero).DirLightDir[0]);
 			}
 		}
 
@@ -58,7 +53,7 @@ namespace PSSCommon.Tests
 
 			LightManager.SetLightUniforms(setup, F.Lighting | F.SpecularLighting, ref world, new LightManager.MaterialData { SpecularPower = 8 });
 			Assert.Equal(new Vector4(128 / 255f, 0, 0, 1), program["AmbientCol"]);
-			Near(-Vector3.UnitY, (Vector3)program["LightDir0"]);	// into the object's own space
+			Setup.Near(-Vector3.UnitY, (Vector3)program["LightDir0"]);	// into the object's own space
 			Assert.Equal(8.0f, program["SpecularPower"]);
 			Assert.Equal(new Vector4(1, 1, 1, 1), program["LightSpecularCol0"]);
 

@@ -8,11 +8,6 @@ namespace PSSCommon.Tests
 {
 	public class MathsTests
 	{
-		static void Near(Vector3 expected, Vector3 actual, float tolerance = 0.01f)
-		{
-			Assert.True((expected - actual).Length() < tolerance, "expected " + expected + ", got " + actual);
-		}
-
 		[Fact]
 		public void CameraProjectsTargetToCentreAndUnprojectsBack()
 		{
@@ -29,7 +24,7 @@ namespace PSSCommon.Tests
 			Vector3 p = new Vector3(2, 3, -1);
 			Vector3 screen = cam.Project(p);
 			Assert.True(screen.X > 480 && screen.Y < 272);	// right of and above the target
-			Near(p, cam.Unproject(screen));
+			Setup.Near(p, cam.Unproject(screen), 0.01f);
 		}
 
 		[Fact]
@@ -38,8 +33,8 @@ namespace PSSCommon.Tests
 			Vector3 min = new Vector3(0, 0, 0), max = new Vector3(2, 1, 1);
 			Matrix4 m = Matrix4.Translation(new Vector3(10, 0, 0)) * Matrix4.RotationZ((float)Math.PI / 2);
 			Utils.TransformBounds(ref min, ref max, ref m);
-			Near(new Vector3(9, 0, 0), min);
-			Near(new Vector3(10, 2, 1), max);
+			Setup.Near(new Vector3(9, 0, 0), min);
+			Setup.Near(new Vector3(10, 2, 1), max);
 		}
 
 		[Fact]

@@ -38,6 +38,11 @@ namespace PSSCommon.Tests
 			return path;
 		}
 
+		public static void Near(Sce.PlayStation.Core.Vector3 expected, Sce.PlayStation.Core.Vector3 actual, float tolerance = 0.001f)
+		{
+			Assert.True((expected - actual).Length() < tolerance, "expected " + expected + ", got " + actual);
+		}
+
 		// A new empty folder for files a test writes
 		public static string TempDir()
 		{
