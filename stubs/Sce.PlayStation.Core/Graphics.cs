@@ -141,7 +141,6 @@ namespace Sce.PlayStation.Core.Graphics
 		public TextureWrapMode Wrap;
 		public TextureFilterMode MagFilter = TextureFilterMode.Linear, MinFilter = TextureFilterMode.Linear, MipFilter = TextureFilterMode.Disabled;
 		public byte[] Pixels;
-		public bool Disposed;
 
 		public Texture2D(int width, int height, bool mipmap, PixelFormat format) : this(width, height, mipmap, format, PixelBufferOption.None)
 		{
@@ -172,7 +171,7 @@ namespace Sce.PlayStation.Core.Graphics
 		public void SetWrap(TextureWrapMode mode) { Wrap = mode; }
 		public void SetFilter(TextureFilterMode mag, TextureFilterMode min, TextureFilterMode mip) { MagFilter = mag; MinFilter = min; MipFilter = mip; }
 		public void SetPixels(int level, byte[] pixels) { Pixels = pixels; }
-		public void Dispose() { Disposed = true; }
+		public void Dispose() { }
 	}
 
 	public class VertexBuffer : IDisposable

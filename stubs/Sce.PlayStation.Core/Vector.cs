@@ -17,7 +17,6 @@ namespace Sce.PlayStation.Core
 
 		public float Dot(Vector2 v) { return X * v.X + Y * v.Y; }
 		public float LengthSquared() { return Dot(this); }
-		public float Length() { return (float)Math.Sqrt(LengthSquared()); }
 
 		public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.X + b.X, a.Y + b.Y); }
 		public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.X - b.X, a.Y - b.Y); }
@@ -83,11 +82,8 @@ namespace Sce.PlayStation.Core
 
 		public float Dot(Vector4 v) { return X * v.X + Y * v.Y + Z * v.Z + W * v.W; }
 		public float LengthSquared() { return Dot(this); }
-		public float Length() { return (float)Math.Sqrt(LengthSquared()); }
-		public Vector4 Normalize() { return this * (1.0f / Length()); }
+		public Vector4 Normalize() { return this * (1.0f / (float)Math.Sqrt(LengthSquared())); }
 
-		public static Vector4 operator +(Vector4 a, Vector4 b) { return new Vector4(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W); }
-		public static Vector4 operator -(Vector4 a, Vector4 b) { return new Vector4(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W); }
 		public static Vector4 operator *(Vector4 a, float s) { return new Vector4(a.X * s, a.Y * s, a.Z * s, a.W * s); }
 
 		public override string ToString() { return "(" + X + "," + Y + "," + Z + "," + W + ")"; }
