@@ -27,6 +27,7 @@ namespace PSSCommon.Tests
 			world.Simulate();
 			Assert.Equal(new Entity[] { a, late }, world.AllEntities);
 			Assert.Null(b.World);
+			Assert.Equal(1, b.Disposals);
 			Assert.Equal(0, late.Simulates);
 			Assert.Equal(1, a.Simulates);
 

@@ -161,6 +161,7 @@ namespace PSSCommon
 			
 			foreach (Entity entity in entitiesToRemove) {
 				Remove(entity);
+				entity.Dispose();
 			}
 
 			foreach (Entity entity in addQueue) {
