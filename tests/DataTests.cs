@@ -81,6 +81,7 @@ namespace PSSCommon.Tests
 			public string Dir;
 			public HSTexture Held, Again;
 			public HSTexture[] Pages;
+			public Vector3[] SpawnPoints = { Vector3.Zero };
 			public int Steps;
 			public bool CurrentDuringLoad;
 			protected override void HandleLoad()
@@ -120,11 +121,16 @@ namespace PSSCommon.Tests
 			set.RegisterAsset(set.Dir + "/x.fbx", new Model());
 			Assert.ThrowsAny<Exception>(() => set.GetNamedAsset<PSSCommon.Model>(set.Dir + "/x.fbx"));
 			Assert.ThrowsAny<Exception>(() => set.UnregisterAsset(set.Dir + "/held.png", unnamed));
+			HSTexture manual = HSTexture.CreateBlank("manual", 4, 4, PixelFormat.Rgba);
+			set.RegisterAsset("manual", manual);
+			set.UnregisterAsset("manual", manual);
+			Assert.Null(set.GetNamedAsset<HSTexture>("manual"));
 
 			set.Dispose();
 			Assert.Null(set.Held.PSSTexture);
 			Assert.Null(set.Pages[0].PSSTexture);
 			Assert.Null(unnamed.PSSTexture);
+			Assert.NotNull(manual.PSSTexture);
 			Assert.Null(set.GetNamedAsset<HSTexture>(set.Dir + "/unnamed.png"));
 		}
 

@@ -52,7 +52,7 @@ namespace PSSCommon {
                         continue;
                     } else if (field_type.IsArray) {
                         if (!field_type.GetElementType().IsPrimitive) {
-                            object[] assets = (object[])val;
+                            Array assets = (Array)val;
                             foreach (object asset in assets) {
                                 IDisposable asset_diposable = asset as IDisposable;
                                 if (asset_diposable != null) {
@@ -90,6 +90,7 @@ namespace PSSCommon {
 				if (KnownAssets[key] != (object)asset) {
 					throw new System.Exception("Key did not match registered asset!");
 				}
+				KnownAssets.Remove(key);
 			}
 		}
 
