@@ -19,14 +19,14 @@ namespace PSSCommon.Tests
 			File.WriteAllText(csv,
 				"# a comment line\n#Header,EnglishUK,French\n" +
 				"HELLO,\"Hello, world\",\"Bonjour, le monde\"\n" +
-				"QUOTE,\"Say \"\"hi\"\"\",\n" +
+				"QUOTE,\"Say \"\"hi\"\"\",\"Dis \"\"salut\"\"\"\n" +
 				"ESC,Line\\nTwo/nThree,,\u201cFancy\u201d \u2013 dash\u2026\n" +
 				"FR,,\u201cFancy\u201d \u2013 dash\u2026\n", Encoding.UTF8);
 			TextDB db = TextDB.LoadFromCSV(csv);
 			Assert.Equal("Hello, world", db.GetString("EnglishUK", "HELLO"));
 			Assert.Equal("Bonjour, le monde", db.GetString("French", "HELLO"));
 			Assert.Equal("Say \"hi\"", db.GetString("EnglishUK", "QUOTE"));
-			Assert.Equal("?NT:QUOTE?", db.GetString("French", "QUOTE"));
+			Assert.Equal("Dis \"salut\"", db.GetString("French", "QUOTE"));	// a doubled quote ending the line
 			Assert.Equal("Line\nTwo\nThree", db.GetString("EnglishUK", "ESC"));
 			Assert.Equal("?NT:FR?", db.GetString("EnglishUK", "FR"));
 			Assert.Equal("\"Fancy\" - dash...", db.GetString("French", "FR"));

@@ -133,6 +133,8 @@ namespace PSSCommon
 					}
 				}
 				
+				// Flush any quotes still pending at the end of the line
+				word.Append( '"', numQuotes / 2 );
 				// Add final word if there's any remaining chars left
 				if ( word.Length > 0 )
 				{
