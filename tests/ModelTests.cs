@@ -182,7 +182,9 @@ namespace PSSCommon.Tests
 			Assert.True(cube.Parts.All(p => p.DisableDepthWrite));
 
 			HSTexture other = HSTexture.CreateBlank("other", 4, 4, PixelFormat.Rgba);
+			cube.Parts[0].AOTex = other;
 			Model copy = cube.CreateCopyWithReplacedTexture(1, other);
+			Assert.Same(other, copy.Parts[0].AOTex);
 			Assert.Same(other, copy.Parts[1].DiffuseTex);
 			Assert.Same(cube.Parts[1].ModelPrim, copy.Parts[1].ModelPrim);
 			Assert.Same(cube.Parts[0].MaterialData, copy.Parts[0].MaterialData);

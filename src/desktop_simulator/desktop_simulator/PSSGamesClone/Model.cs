@@ -277,6 +277,7 @@ namespace PSSCommon
                 new_part.Matrix = part.Matrix;
                 new_part.DiffuseTex = part.DiffuseTex;
                 new_part.BumpTex = part.BumpTex;
+                new_part.AOTex = part.AOTex;
                 new_part.ModelPrim = part.ModelPrim;
                 new_part.RenderingFeatures = part.RenderingFeatures;
                 new_part.MaterialData = part.MaterialData;
