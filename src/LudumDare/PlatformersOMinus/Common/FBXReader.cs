@@ -229,7 +229,7 @@ namespace PSSCommon
 			}
 			public float GetValueAsFloat(int index)
 			{
-				return float.Parse(Values[index]);
+				return float.Parse(Values[index], System.Globalization.CultureInfo.InvariantCulture);
 			}
 			public Vector2 GetValuesAsVector2(int index)
 			{

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Globalization;
 using Sce.PlayStation.Core;
 using Sce.PlayStation.Core.Graphics;
 
@@ -1406,11 +1407,11 @@ namespace PSSCommon
 
                 if (list[0] == "v")         // Vertex position
                 {
-                    w_positions.Add(new Vector3(float.Parse(list[1]), float.Parse(list[2]), float.Parse(list[3])));
+                    w_positions.Add(new Vector3(float.Parse(list[1], CultureInfo.InvariantCulture), float.Parse(list[2], CultureInfo.InvariantCulture), float.Parse(list[3], CultureInfo.InvariantCulture)));
                 }
                 else if (list[0] == "vt")    // Vertex UV's
                 {
-                    w_vt_uvnuv.Add(new Vector2(float.Parse(list[1]), 1.0f - float.Parse(list[2])));	// Use 1.0f - V since we use DXT textures it needs flipping
+                    w_vt_uvnuv.Add(new Vector2(float.Parse(list[1], CultureInfo.InvariantCulture), 1.0f - float.Parse(list[2], CultureInfo.InvariantCulture)));	// Use 1.0f - V since we use DXT textures it needs flipping
                 }
                 else if (list[0] == "f")     // Face
                 {
