@@ -107,6 +107,10 @@ namespace PSSCommon.Tests
 				Assert.Same(Setup.ProgramOf(expected[i]), gc.Draws[draws + i].Program);
 			Assert.Same(gc.Screen, gc.GetFrameBuffer());
 			Assert.Equal(960, gc.Viewport.Width);
+			Assert.Equal(new Vector4(0, 0, 1, 1), Setup.ProgramOf(Shaders.GaussianBlur).UniformValues["TexCoord0OffsetScale"]);
+			bloom.Width = 128;	// a smaller blur target: the blur reads only the part of the buffer in use
+			bloom.Render(() => { });
+			Assert.Equal(new Vector4(0, 0, 0.5f, 1), Setup.ProgramOf(Shaders.GaussianBlur).UniformValues["TexCoord0OffsetScale"]);
 
 			bloom.Active = false;
 			draws = gc.Draws.Count;

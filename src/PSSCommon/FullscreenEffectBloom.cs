@@ -154,7 +154,7 @@ public class FullscreenEffectBloom : FullscreenEffect {
 		RenderStateManager.SetDefault2DTransforms(Width, Height);
 
 		Shader.ActiveShader = Shaders.GaussianBlur;
-		Shader.ActiveShader.SetUniform(Shader.ShaderUniform.TexCoord0OffsetScale, new Vector4(0, 0, 1, 1));
+		Shader.ActiveShader.SetUniform(Shader.ShaderUniform.TexCoord0OffsetScale, new Vector4(0, 0, (float)Width / (float)BloomBuffer[0].Width, (float)Height / (float)BloomBuffer[0].Height));
 		Matrix4 model_world = Matrix4.Scale(Width - 1, Height - 1, 1.0f);
 		RenderStateManager.SetWorldMatrix2D(ref model_world);
 
