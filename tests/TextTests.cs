@@ -86,6 +86,14 @@ namespace PSSCommon.Tests
 			DebugTextManager.Render();
 			Matrix4 last = RenderStateManager.GetWorldMatrix2D();
 			Assert.Equal(new Vector3(928, 512, 0.1f), last.ColumnW.Xyz);
+			DisplayManager.Orientation = DisplayManager.DeviceOrientation.Portrait;	// clamped to the 544x960 display
+			try
+			{
+				DebugTextManager.AddText(new Vector3(1000, -1000, 0), "corner", 0xffffffff);
+				DebugTextManager.Render();
+				Assert.Equal(new Vector3(512, 928, 0.1f), RenderStateManager.GetWorldMatrix2D().ColumnW.Xyz);
+			}
+			finally { DisplayManager.Orientation = DisplayManager.DeviceOrientation.Landscape; }
 			DebugTextManager.Render();
 		}
 	}

@@ -150,8 +150,8 @@ public class DebugTextManager
 	public static void AddText( Vector3 pos, string message, uint colour )
 	{
 		Vector3	v = Camera.GetActiveCamera().Project( pos );
-		v.X = Math.Max( 0.0f, Math.Min( v.X, (float)Renderer.Context.Screen.Width - 32.0f ) );
-		v.Y = Math.Max( 0.0f, Math.Min( v.Y, (float)Renderer.Context.Screen.Height - 32.0f ) );
+		v.X = Math.Max( 0.0f, Math.Min( v.X, (float)DisplayManager.MainDisplayWidth - 32.0f ) );
+		v.Y = Math.Max( 0.0f, Math.Min( v.Y, (float)DisplayManager.MainDisplayHeight - 32.0f ) );
 		AddText( (int)v.X, (int)v.Y, message, colour );
 	}
 }
