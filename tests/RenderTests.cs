@@ -120,8 +120,10 @@ namespace PSSCommon.Tests
 
 			DrawingTools.Draw2DQuadCentred(new Vector3(100, 100, 0), size, tex, 0xffffffff);
 			Assert.Equal(new Vector3(85, 80, 0), RenderStateManager.GetWorldMatrix2D().ColumnW.Xyz);
+			Assert.Equal(new Vector4(0, 1, 1, -1), Uniform(Shaders.Standard2D, "TexCoord0OffsetScale"));	// image top at the quad's top
 			DrawingTools.Draw2DQuadRotated(new Vector3(100, 100, 0), (float)Math.PI / 2, size, tex, 0xffffffff);
 			Assert.Equal(new Vector3(120, 85, 0).X, RenderStateManager.GetWorldMatrix2D().ColumnW.X, 3);
+			Assert.Equal(new Vector4(0, 1, 1, -1), Uniform(Shaders.Standard2D, "TexCoord0OffsetScale"));	// upright, as Draw2DQuad
 			DrawingTools.Draw2DQuadRotated(new Vector3(100, 100, 0), Vector2.Zero, (float)Math.PI / 2, size, tex, 0xffffffff, Vector2.Zero, Vector2.One, Shaders.Standard2D);
 			Assert.Equal(new Vector3(100, 100, 0), RenderStateManager.GetWorldMatrix2D().ColumnW.Xyz);
 			DrawingTools.Draw2DQuadNoTex(Vector3.Zero, size, 0xffffffff);

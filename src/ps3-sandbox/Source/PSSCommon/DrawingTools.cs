@@ -376,7 +376,7 @@ namespace PSSCommon
 
 		public static void Draw2DQuadRotated( Vector3 centre, float rotation, Vector2 size, HSTexture tex, uint colour )
 		{
-			Draw2DQuadRotated( centre, rotation, size, tex, colour, Vector2.Zero, Vector2.One, Shaders.Standard2D );
+			Draw2DQuadRotated( centre, rotation, size, tex, colour, new Vector2( 0.0f, 1.0f ), new Vector2( 1.0f, 0.0f ), Shaders.Standard2D );
 		}
 
 		public static void Draw2DQuadRotated( Vector3 centre, float rotation, Vector2 size, HSTexture tex, uint colour, Vector2 minUVs, Vector2 maxUVs, Shader shader )
