@@ -153,6 +153,8 @@ namespace PSSCommon.Tests
 			Assert.InRange(first.PlaybackRate, 0.5f, 1.5f);
 			Assert.Equal(0.8f, first.Volume);
 			Assert.Null(effect.PlayOneShot());
+			Assert.Null(effect.PlayOneShotSpatial(Vector3.Zero));
+			Assert.Equal(1, effect.instancesPlaying);
 			AudioManager.Update();
 			WaitUntil(() => { AudioManager.Update(); return !first.IsPlaying(); });
 			Assert.Equal(0, effect.instancesPlaying);

@@ -65,6 +65,9 @@ namespace PSSCommon {
 		}
 
 		public AudioInstance PlayOneShotSpatial(Vector3 position, bool loop = false) {
+			if (maxInstances > 0 && instancesPlaying >= maxInstances) {
+				return null;
+			}
 			if (samples.Count > 0) {
 				int wav = (int)(HSSystem.GenericPRNG.Next() % samples.Count);
 				AudioInstance instance = AudioInstance.Create(samples[wav], this);
