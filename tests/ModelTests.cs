@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using Sce.PlayStation.Core;
@@ -31,10 +30,7 @@ namespace PSSCommon.Tests
 			FBXReader.Element header = fbx.Root["header"];
 			Assert.Equal("A name: with colon", header["Name"].Values[0]);
 			Assert.Equal(2.5f, header["Name"].GetValueAsFloat(1));
-			CultureInfo machine = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo("de-DE");	// decimal comma, '.' groups thousands
-			try { Assert.Equal(2.5f, header["Name"].GetValueAsFloat(1)); }
-			finally { CultureInfo.CurrentCulture = machine; }
+			Setup.InCulture("de-DE", () => Assert.Equal(2.5f, header["Name"].GetValueAsFloat(1)));	// decimal comma, '.' groups thousands
 			FBXReader.Element list = fbx.Root["List"];
 			Assert.True(list.IsArray);
 			Assert.Equal(new Vector3(1, 2, 3), list.GetValuesAsVector3(0));
@@ -118,10 +114,7 @@ namespace PSSCommon.Tests
 			Setup.Png(dir + "/t.png");
 			File.WriteAllText(dir + "/m.mtl", "newmtl m\nmap_Kd t.png\n");
 			File.WriteAllText(dir + "/half.obj", "mtllib m.mtl\nv 0 0 0\nv 0.5 0 0\nv 0 0.5 0\nvt 0 0\nvt 1 0\nvt 0 0.25\nusemtl m\nf 1/1 2/2 3/3\n");
-			CultureInfo machine = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-			try { box = Model.Load(dir + "/half"); }
-			finally { CultureInfo.CurrentCulture = machine; }
+			Setup.InCulture("de-DE", () => box = Model.Load(dir + "/half"));
 			Assert.Equal(new Vector3(0.5f, 0.5f, 0), box.maxBounds);
 		}
 

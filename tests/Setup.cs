@@ -43,6 +43,15 @@ namespace PSSCommon.Tests
 			Assert.True((expected - actual).Length() < tolerance, "expected " + expected + ", got " + actual);
 		}
 
+		// Runs the action with the machine's culture set to the given one, then puts it back
+		public static void InCulture(string name, Action action)
+		{
+			System.Globalization.CultureInfo machine = System.Globalization.CultureInfo.CurrentCulture;
+			System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo(name);
+			try { action(); }
+			finally { System.Globalization.CultureInfo.CurrentCulture = machine; }
+		}
+
 		// A new empty folder for files a test writes
 		public static string TempDir()
 		{
