@@ -19,4 +19,15 @@ namespace PSSCommon
 		
 		public static HSVertexFormat Format = HSVertexFormat.Position_Float | HSVertexFormat.Colour_U32 | HSVertexFormat.TexCoords0_Float;
 	};
+	
+	public struct VertexPCNT
+	{
+		public Vector3	Position;
+		public uint		Colour;
+		public Vector3	Normal;
+		public Vector2	TexCoords0;
+
+		public static HSVertexFormat	Format = HSVertexFormat.Position_Float | HSVertexFormat.Colour_U32 | HSVertexFormat.TexCoords0_Float | HSVertexFormat.Normal_Float;
+
+	}
 }
