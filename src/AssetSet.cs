@@ -54,16 +54,16 @@ namespace PSSCommon {
                         if (!field_type.GetElementType().IsPrimitive) {
                             Array assets = (Array)val;
                             foreach (object asset in assets) {
-                                IDisposable asset_diposable = asset as IDisposable;
-                                if (asset_diposable != null) {
-                                    asset_diposable.Dispose();
+                                IDisposable asset_disposable = asset as IDisposable;
+                                if (asset_disposable != null) {
+                                    asset_disposable.Dispose();
                                 }
                             }
                         }
                     } else {
-                        IDisposable data_diposable = val as IDisposable;
-                        if (data_diposable != null) {
-                            data_diposable.Dispose();
+                        IDisposable data_disposable = val as IDisposable;
+                        if (data_disposable != null) {
+                            data_disposable.Dispose();
                         }
                     }
                 } 
@@ -71,9 +71,9 @@ namespace PSSCommon {
 
 			// dispose of all the "unnamed" assets we know about
 			foreach (var asset in KnownAssets.Values) {
-                IDisposable asset_diposable = asset as IDisposable;
-                if (asset_diposable != null) {
-                    asset_diposable.Dispose();
+                IDisposable asset_disposable = asset as IDisposable;
+                if (asset_disposable != null) {
+                    asset_disposable.Dispose();
                 }
 			}
 			KnownAssets.Clear();

@@ -118,15 +118,15 @@ namespace PSSCommon
                     mtx_abs_cos[ii, jj] = Math.Abs(mtx_cos[ii, jj]) + 0.00001f;
             }
 
-            float near_dist;
+            float rad_b;
             float rad_a;
 
             // Test axes L = A0, L = A1, L = A2
             for (int ii = 0; ii < 3; ++ii)
             {
                 rad_a = a_extents[ii];
-                near_dist = b_extents[0] * mtx_abs_cos[ii, 0] + b_extents[1] * mtx_abs_cos[ii, 1] + b_extents[2] * mtx_abs_cos[ii, 2];
-                if (Math.Abs(t_comps[ii]) > rad_a + near_dist)
+                rad_b = b_extents[0] * mtx_abs_cos[ii, 0] + b_extents[1] * mtx_abs_cos[ii, 1] + b_extents[2] * mtx_abs_cos[ii, 2];
+                if (Math.Abs(t_comps[ii]) > rad_a + rad_b)
                     return false;
             }
 
@@ -134,63 +134,63 @@ namespace PSSCommon
             for (int ii = 0; ii < 3; ++ii)
             {
                 rad_a = a_extents[0] * mtx_abs_cos[0, ii] + a_extents[1] * mtx_abs_cos[1, ii] + a_extents[2] * mtx_abs_cos[2, ii];
-                near_dist = b_extents[ii];
-                if (Math.Abs(t_comps[0] * mtx_cos[0, ii] + t_comps[1] * mtx_cos[1, ii] + t_comps[2] * mtx_cos[2, ii]) > rad_a + near_dist)
+                rad_b = b_extents[ii];
+                if (Math.Abs(t_comps[0] * mtx_cos[0, ii] + t_comps[1] * mtx_cos[1, ii] + t_comps[2] * mtx_cos[2, ii]) > rad_a + rad_b)
                     return false;
             }
 
             // Test axis L = A0 x B0
             rad_a = a_extents[1] * mtx_abs_cos[2, 0] + a_extents[2] * mtx_abs_cos[1, 0];
-            near_dist = b_extents[1] * mtx_abs_cos[0, 2] + b_extents[2] * mtx_abs_cos[0, 1];
-            if (Math.Abs(t_comps[2] * mtx_cos[1, 0] - t_comps[1] * mtx_cos[2, 0]) > rad_a + near_dist)
+            rad_b = b_extents[1] * mtx_abs_cos[0, 2] + b_extents[2] * mtx_abs_cos[0, 1];
+            if (Math.Abs(t_comps[2] * mtx_cos[1, 0] - t_comps[1] * mtx_cos[2, 0]) > rad_a + rad_b)
                 return false;
 
             // Test axis L = A0 x B1
             rad_a = a_extents[1] * mtx_abs_cos[2, 1] + a_extents[2] * mtx_abs_cos[1, 1];
-            near_dist = b_extents[0] * mtx_abs_cos[0, 2] + b_extents[2] * mtx_abs_cos[0, 0];
-            if (Math.Abs(t_comps[2] * mtx_cos[1, 1] - t_comps[1] * mtx_cos[2, 1]) > rad_a + near_dist)
+            rad_b = b_extents[0] * mtx_abs_cos[0, 2] + b_extents[2] * mtx_abs_cos[0, 0];
+            if (Math.Abs(t_comps[2] * mtx_cos[1, 1] - t_comps[1] * mtx_cos[2, 1]) > rad_a + rad_b)
                 return false;
 
             // Test axis L = A0 x B2
             rad_a = a_extents[1] * mtx_abs_cos[2, 2] + a_extents[2] * mtx_abs_cos[1, 2];
-            near_dist = b_extents[0] * mtx_abs_cos[0, 1] + b_extents[1] * mtx_abs_cos[0, 0];
-            if (Math.Abs(t_comps[2] * mtx_cos[1, 2] - t_comps[1] * mtx_cos[2, 2]) > rad_a + near_dist)
+            rad_b = b_extents[0] * mtx_abs_cos[0, 1] + b_extents[1] * mtx_abs_cos[0, 0];
+            if (Math.Abs(t_comps[2] * mtx_cos[1, 2] - t_comps[1] * mtx_cos[2, 2]) > rad_a + rad_b)
                 return false;
 
             // Test axis L = A1 x B0
             rad_a = a_extents[0] * mtx_abs_cos[2, 0] + a_extents[2] * mtx_abs_cos[0, 0];
-            near_dist = b_extents[1] * mtx_abs_cos[1, 2] + b_extents[2] * mtx_abs_cos[1, 1];
-            if (Math.Abs(t_comps[0] * mtx_cos[2, 0] - t_comps[2] * mtx_cos[0, 0]) > rad_a + near_dist)
+            rad_b = b_extents[1] * mtx_abs_cos[1, 2] + b_extents[2] * mtx_abs_cos[1, 1];
+            if (Math.Abs(t_comps[0] * mtx_cos[2, 0] - t_comps[2] * mtx_cos[0, 0]) > rad_a + rad_b)
                 return false;
 
             // Test axis L = A1 x B1
             rad_a = a_extents[0] * mtx_abs_cos[2, 1] + a_extents[2] * mtx_abs_cos[0, 1];
-            near_dist = b_extents[0] * mtx_abs_cos[1, 2] + b_extents[2] * mtx_abs_cos[1, 0];
-            if (Math.Abs(t_comps[0] * mtx_cos[2, 1] - t_comps[2] * mtx_cos[0, 1]) > rad_a + near_dist)
+            rad_b = b_extents[0] * mtx_abs_cos[1, 2] + b_extents[2] * mtx_abs_cos[1, 0];
+            if (Math.Abs(t_comps[0] * mtx_cos[2, 1] - t_comps[2] * mtx_cos[0, 1]) > rad_a + rad_b)
                 return false;
 
             // Test axis L = A1 x B2
             rad_a = a_extents[0] * mtx_abs_cos[2, 2] + a_extents[2] * mtx_abs_cos[0, 2];
-            near_dist = b_extents[0] * mtx_abs_cos[1, 1] + b_extents[1] * mtx_abs_cos[1, 0];
-            if (Math.Abs(t_comps[0] * mtx_cos[2, 2] - t_comps[2] * mtx_cos[0, 2]) > rad_a + near_dist)
+            rad_b = b_extents[0] * mtx_abs_cos[1, 1] + b_extents[1] * mtx_abs_cos[1, 0];
+            if (Math.Abs(t_comps[0] * mtx_cos[2, 2] - t_comps[2] * mtx_cos[0, 2]) > rad_a + rad_b)
                 return false;
 
             // Test axis L = A2 x B0
             rad_a = a_extents[0] * mtx_abs_cos[1, 0] + a_extents[1] * mtx_abs_cos[0, 0];
-            near_dist = b_extents[1] * mtx_abs_cos[2, 2] + b_extents[2] * mtx_abs_cos[2, 1];
-            if (Math.Abs(t_comps[1] * mtx_cos[0, 0] - t_comps[0] * mtx_cos[1, 0]) > rad_a + near_dist)
+            rad_b = b_extents[1] * mtx_abs_cos[2, 2] + b_extents[2] * mtx_abs_cos[2, 1];
+            if (Math.Abs(t_comps[1] * mtx_cos[0, 0] - t_comps[0] * mtx_cos[1, 0]) > rad_a + rad_b)
                 return false;
 
             // Test axis L = A2 x B1
             rad_a = a_extents[0] * mtx_abs_cos[1, 1] + a_extents[1] * mtx_abs_cos[0, 1];
-            near_dist = b_extents[0] * mtx_abs_cos[2, 2] + b_extents[2] * mtx_abs_cos[2, 0];
-            if (Math.Abs(t_comps[1] * mtx_cos[0, 1] - t_comps[0] * mtx_cos[1, 1]) > rad_a + near_dist)
+            rad_b = b_extents[0] * mtx_abs_cos[2, 2] + b_extents[2] * mtx_abs_cos[2, 0];
+            if (Math.Abs(t_comps[1] * mtx_cos[0, 1] - t_comps[0] * mtx_cos[1, 1]) > rad_a + rad_b)
                 return false;
 
             // Test axis L = A2 x B2
             rad_a = a_extents[0] * mtx_abs_cos[1, 2] + a_extents[1] * mtx_abs_cos[0, 2];
-            near_dist = b_extents[0] * mtx_abs_cos[2, 1] + b_extents[1] * mtx_abs_cos[2, 0];
-            if (Math.Abs(t_comps[1] * mtx_cos[0, 2] - t_comps[0] * mtx_cos[1, 2]) > rad_a + near_dist)
+            rad_b = b_extents[0] * mtx_abs_cos[2, 1] + b_extents[1] * mtx_abs_cos[2, 0];
+            if (Math.Abs(t_comps[1] * mtx_cos[0, 2] - t_comps[0] * mtx_cos[1, 2]) > rad_a + rad_b)
                 return false;
 
             // No separating axis found - intersection.
@@ -210,8 +210,8 @@ namespace PSSCommon
             // Plane contains triangle; plane defined as normal dot point = dist_to_origin where normal is the normal of the plane and point is a point on the plane.
             Sce.PlayStation.Core.Vector3 normal = (posB - posA).Cross(posC - posA);
             float plane_dist_to_origin = normal.Dot(posA);
-            float plane_dist_to_origin_sqr = normal.Dot(normal);
-            if (plane_dist_to_origin * plane_dist_to_origin > radius2 * plane_dist_to_origin_sqr)
+            float normal_len_sqr = normal.Dot(normal);
+            if (plane_dist_to_origin * plane_dist_to_origin > radius2 * normal_len_sqr)
                 return false; // Sphere further from plane than radius; no intersect.
 
             // Now test whether the closest point on the triangle plane to the sphere centre is in the triangle.

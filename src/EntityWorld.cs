@@ -344,9 +344,9 @@ namespace PSSCommon
 						if(e is ITouchable) {
 							ITouchable interactive = (ITouchable)e;
 							Vector3 min, max;
-							bool touchingNow;
-							interactive.GetTouchBounds(out min, out max, out touchingNow);
-							if (touchingNow) {
+							bool boundsAre2D;
+							interactive.GetTouchBounds(out min, out max, out boundsAre2D);
+							if (boundsAre2D) {
 								// Bounds are in screen pixel coordinates - just do a 2D bounds check
 								if (t.Position.X >= min.X && t.Position.X < max.X &&
 									t.Position.Y >= min.Y && t.Position.Y < max.Y) {

@@ -284,7 +284,7 @@ namespace PSSCommon
 			}
 		}
 
-		private bool IsSeperator(char c)
+		private bool IsSeparator(char c)
 		{
 			return c == ' ' || c == '\t' || c == '\r' || c == '\n' || c == ',';
 		}
@@ -328,7 +328,7 @@ namespace PSSCommon
 					continue;
 				}	
 					
-				if (IsSeperator(c))
+				if (IsSeparator(c))
 				{
 					if (currentToken.Length > 0)
 						yield return new FBXToken(currentToken, false);

@@ -146,8 +146,8 @@ public class FullscreenEffectBloom : FullscreenEffect {
 		if (NumPasses < 1)
 			return;
 
-		float sharp_size = BlurMinSize;
-		float sharp_step = (BlurMaxSize - BlurMinSize) / NumPasses;
+		float blur_size = BlurMinSize;
+		float blur_step = (BlurMaxSize - BlurMinSize) / NumPasses;
 
 		// first pass renders using the buffer we just made
 		Renderer.Context.SetViewport(0, 0, Width, Height);
@@ -161,16 +161,16 @@ public class FullscreenEffectBloom : FullscreenEffect {
 		// render this buffer blurring into the other
 		for (int i = 0; i < NumPasses; i++) {
 			Renderer.Context.SetFrameBuffer(BloomFB[1]);
-			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.BlurAxis, new Vector2(sharp_size / Width, 0.0f));
+			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.BlurAxis, new Vector2(blur_size / Width, 0.0f));
 			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.Texture0, 0, BloomBuffer[0]);
 			BlitPrim.Render();
 
 			Renderer.Context.SetFrameBuffer(BloomFB[0]);
-			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.BlurAxis, new Vector2(0.0f, sharp_size / Height));
+			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.BlurAxis, new Vector2(0.0f, blur_size / Height));
 			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.Texture0, 0, BloomBuffer[1]);
 			BlitPrim.Render();
 
-			sharp_size += sharp_step;
+			blur_size += blur_step;
 		}
 	}
 

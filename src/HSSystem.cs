@@ -42,9 +42,9 @@ namespace PSSCommon
         // Non-returning main loop, calls out to ActiveScene
 		public static void Run()
 		{
-			ProfileTimer s1 = new ProfileTimer("System");
-			ProfileTimer s2 = new ProfileTimer("Sim (Total)");
-			ProfileTimer s3 = new ProfileTimer("Render (Total)");
+			ProfileTimer systemTimer = new ProfileTimer("System");
+			ProfileTimer simTimer = new ProfileTimer("Sim (Total)");
+			ProfileTimer renderTimer = new ProfileTimer("Render (Total)");
 			
 			int frameCounter = 0;
 			DateTime lastFramesTime = DateTime.Now;
@@ -66,11 +66,11 @@ namespace PSSCommon
 					frameCounter = 0;
 				}
 
-				s1.Start();
+				systemTimer.Start();
 				SystemEvents.CheckEvents();
-				s1.Stop();
+				systemTimer.Stop();
 
-				s2.Start();
+				simTimer.Start();
 
 				// Nice and early to avoid a frame of the wrong scene
 				HSScene.HandleQueuedSceneChange();
@@ -84,14 +84,14 @@ namespace PSSCommon
 				 // Sound is a bit of a hybrid system atm
 				AudioManager.Update();
 
-				s2.Stop();
+				simTimer.Stop();
 
-				s3.Start();
+				renderTimer.Start();
 
 				// Call back out to the active scene for resource deletion etc.
 				Renderer.RenderFrame();
 
-				s3.Stop();
+				renderTimer.Stop();
 
 				// Calculate delta
 				TimeSpan delta = DateTime.Now - startTime;

@@ -1353,10 +1353,10 @@ namespace PSSCommon
                     tangent_final = tangent_final.Normalize();
 
                     // Calculate handedness
-                    var xx = Vector3.Dot(Vector3.Cross(normal, tangent), bitangent) < 0.0f ? 1.0f : -1.0f;
+                    var handedness = Vector3.Dot(Vector3.Cross(normal, tangent), bitangent) < 0.0f ? 1.0f : -1.0f;
 
                     verts[j].Tangent = tangent_final.Xyz0;		// Four components needed due to handedness
-                    verts[j].Tangent.W = xx;
+                    verts[j].Tangent.W = handedness;
                 }
                 else
                 {
@@ -1385,7 +1385,7 @@ namespace PSSCommon
             // Vertex and UVs values are duped for each poly of a face in an .obj - thus we store it as such regardless of material
             List<VertexPCNT> w_verts = new List<VertexPCNT>();
             List<Vector3> w_positions = new List<Vector3>();
-            List<Vector2> w_vt_uvnuv = new List<Vector2>();
+            List<Vector2> w_uvs = new List<Vector2>();
 
             // Assemble the verts, normals and uvs into a material based collation which will be the final output
             Dictionary<String, HSTexture> materials = new Dictionary<String, HSTexture>();
@@ -1411,7 +1411,7 @@ namespace PSSCommon
                 }
                 else if (list[0] == "vt")    // Vertex UV's
                 {
-                    w_vt_uvnuv.Add(new Vector2(float.Parse(list[1], CultureInfo.InvariantCulture), 1.0f - float.Parse(list[2], CultureInfo.InvariantCulture)));	// Use 1.0f - V since we use DXT textures it needs flipping
+                    w_uvs.Add(new Vector2(float.Parse(list[1], CultureInfo.InvariantCulture), 1.0f - float.Parse(list[2], CultureInfo.InvariantCulture)));	// Use 1.0f - V since we use DXT textures it needs flipping
                 }
                 else if (list[0] == "f")     // Face
                 {
@@ -1422,7 +1422,7 @@ namespace PSSCommon
                     VertexPCNT thisv = new VertexPCNT();
                     thisv.Position = w_positions[indexes[0]];
                     thisv.Colour = col;
-                    thisv.TexCoords0 = w_vt_uvnuv[indexes[1]];
+                    thisv.TexCoords0 = w_uvs[indexes[1]];
 
                     int index_t0 = w_verts.Count;
                     w_verts.Add(thisv);	
@@ -1438,7 +1438,7 @@ namespace PSSCommon
                             thisv = new VertexPCNT();
                             thisv.Position = w_positions[indexes[0]];
                             thisv.Colour = col;
-                            thisv.TexCoords0 = w_vt_uvnuv[indexes[1]];
+                            thisv.TexCoords0 = w_uvs[indexes[1]];
 
                             int latestv = w_verts.Count;
                             w_verts.Add(thisv);
@@ -1448,8 +1448,8 @@ namespace PSSCommon
                 }
                 else if (list[0] == "mtllib")  // Material list link
                 {
-                    String BlendName = currentdir + "/" + list[1];
-                    String[] mtlList = File.ReadAllLines(BlendName);
+                    String mtlFilename = currentdir + "/" + list[1];
+                    String[] mtlList = File.ReadAllLines(mtlFilename);
                     String currentmtl = null;
 
                     foreach (String mline in mtlList)

@@ -107,13 +107,13 @@ namespace PSSCommon {
 		private void SetupShader() {
 			// figure out how many uniforms there are in the enum (i.e. get the max uniform index)
 			// may not be for this shader, but simplifies mapping table.
-			int mat_uniform_count = 0;
-			foreach (var mat_uniform_val in Enum.GetValues(typeof(ShaderUniform))) {
-				int mat_uniform = (int)mat_uniform_val;
-				mat_uniform_count = Math.Max(mat_uniform_count, mat_uniform);
+			int max_uniform_index = 0;
+			foreach (var uniform_val in Enum.GetValues(typeof(ShaderUniform))) {
+				int uniform = (int)uniform_val;
+				max_uniform_index = Math.Max(max_uniform_index, uniform);
 			}
 			// create new mapping table
-			UniformLocations = new int[mat_uniform_count + 1];
+			UniformLocations = new int[max_uniform_index + 1];
 			// lookup all of the enums, they're the same as the shader
 			foreach (var uniform_index in Enum.GetValues(typeof(ShaderUniform))) {
 				int uni_index = (int)uniform_index;

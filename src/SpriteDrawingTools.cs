@@ -64,8 +64,8 @@ namespace PSSCommon
 			float		spriteHeightInUV = 1.0f / (float)numSpritesOnPageY;
 			float		insetFixU = 0.5f / (float)tex.Width;
 			float		insetFixV = 0.5f / (float)tex.Height;
-			float		topU = ((float)spriteXIndex		* spriteWidthInUV) + insetFixU;
-			float		botU = (((float)spriteXIndex+1.0f)	* spriteWidthInUV) - insetFixU;
+			float		leftU = ((float)spriteXIndex		* spriteWidthInUV) + insetFixU;
+			float		rightU = (((float)spriteXIndex+1.0f)	* spriteWidthInUV) - insetFixU;
 			float		topV = (((float)spriteYIndex+1.0f)	* spriteHeightInUV) - insetFixV;
 			float		botV = ((float)spriteYIndex		* spriteHeightInUV) + insetFixV;
 			if ( flipY )
@@ -83,27 +83,27 @@ namespace PSSCommon
 			// Positions
 			verts[vertIndex].Position = fTopCorner;
 			verts[vertIndex].Colour = col;
-			verts[vertIndex].TexCoords0 = new Vector2( topU, topV );
+			verts[vertIndex].TexCoords0 = new Vector2( leftU, topV );
 			vertIndex++;
 			verts[vertIndex].Position = fTopCorner+hDisp;
 			verts[vertIndex].Colour = col;
-			verts[vertIndex].TexCoords0 = new Vector2( botU, topV );
+			verts[vertIndex].TexCoords0 = new Vector2( rightU, topV );
 			vertIndex++;
 			verts[vertIndex].Position = fTopCorner+vDisp;
 			verts[vertIndex].Colour = col;
-			verts[vertIndex].TexCoords0 = new Vector2( topU, botV );
+			verts[vertIndex].TexCoords0 = new Vector2( leftU, botV );
 			vertIndex++;
 			verts[vertIndex].Position = fTopCorner+hDisp;
 			verts[vertIndex].Colour = col;
-			verts[vertIndex].TexCoords0 = new Vector2( botU, topV );
+			verts[vertIndex].TexCoords0 = new Vector2( rightU, topV );
 			vertIndex++;
 			verts[vertIndex].Position = fTopCorner+vDisp;
 			verts[vertIndex].Colour = col;
-			verts[vertIndex].TexCoords0 = new Vector2( topU, botV );
+			verts[vertIndex].TexCoords0 = new Vector2( leftU, botV );
 			vertIndex++;
 			verts[vertIndex].Position = fTopCorner+hDisp+vDisp;
 			verts[vertIndex].Colour = col;
-			verts[vertIndex].TexCoords0 = new Vector2( botU, botV );
+			verts[vertIndex].TexCoords0 = new Vector2( rightU, botV );
 			vertIndex++;
 		}
 		
