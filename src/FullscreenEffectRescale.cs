@@ -46,7 +46,6 @@ namespace PSSCommon
 
         public override void Render(FullscreenEffect.RenderSceneContentsDelegate render_delegate)
         {
-            ImageRect viewport = Renderer.Context.GetViewport();
             this.Width = Math.Min(Math.Max(this.Width, 2), this.MaxWidth);
             this.Height = Math.Min(Math.Max(this.Height, 2), this.MaxHeight);
             int width = this.Width;

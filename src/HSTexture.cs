@@ -67,7 +67,7 @@ namespace PSSCommon
 			PixelFormat format = PixelFormat.Rgba;
 		    if(Renderer.Context.GetFrameBuffer() != null)
 				format = Renderer.Context.GetFrameBuffer().ColorFormat;
-			tex.PSSTexture = new Texture2D((int)DisplayManager.MainDisplayWidth, (int)DisplayManager.MainDisplayHeight, false, format);
+			tex.PSSTexture = new Texture2D(DisplayManager.MainDisplayWidth, DisplayManager.MainDisplayHeight, false, format);
 			return tex;
 		}
 
@@ -109,7 +109,7 @@ namespace PSSCommon
 			texture.PSSTexture.SetWrap(TextureWrapMode.Repeat);
 			texture.Width = texture.PSSTexture.Width;
 			texture.Height = texture.PSSTexture.Height;
-			texture.memory = (int)(texture.Width * texture.Height);
+			texture.memory = texture.Width * texture.Height;
 			if(format != PixelFormat.LuminanceAlpha)
 				texture.memory *= 4;
 			TotalMemoryUsed += texture.memory;

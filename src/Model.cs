@@ -319,7 +319,7 @@ namespace PSSCommon
                 if ((part.RenderingFeatures & Shaders.RenderingFeatures.SpecularLighting) != 0)
                     file.Write(part.MaterialData.SpecularPower);
                 else
-                    file.Write((float)-1.0);
+                    file.Write(-1.0f);
                 file.Write(part.DisableDepthWrite ? 1 : 0);
                 file.Write(part.AOTex != null ? part.AOTex.Name : "");
                 file.Write(part.DiffuseTex != null ? part.DiffuseTex.Name : "");
@@ -589,9 +589,8 @@ namespace PSSCommon
             FBXReader.Element definitions = fbx.Root["Definitions"];
             Dictionary<String, FBXReader.Element> templates = new Dictionary<String, FBXReader.Element>();
 
-            foreach (FBXReader.Element type in definitions.ChildrenWithName("ObjectType"))
+            foreach (FBXReader.Element template in definitions.ChildrenWithName("ObjectType"))
             {
-                FBXReader.Element template = type;
                 templates.Add(template.Values[0], template);
             }
 
@@ -599,10 +598,8 @@ namespace PSSCommon
             // Build a collated structure of what everything is and who points to what in blender
             FBXReader.Element objectsElem = fbx.Root["Objects"];
             Dictionary<String, FBXObject> objects = new Dictionary<string, FBXObject>();
-            foreach (FBXReader.Element elem in objectsElem.Children)
+            foreach (FBXReader.Element element in objectsElem.Children)
             {
-                FBXReader.Element element = elem;
-
                 // Older files have different SDK compat for the attributes
                 String objectType = element.Name;
                 String type, name, attrs;
@@ -998,9 +995,8 @@ namespace PSSCommon
 
             // Link objects up as they link to other objects. Usually mat to texture, geo to model, model to model etc... 
             FBXReader.Element connections = fbx.Root["Connections"];
-            foreach (FBXReader.Element conn in connections.Children)
+            foreach (FBXReader.Element link in connections.Children)
             {
-                FBXReader.Element link = conn;
                 String connType = link.Values[0];
 
                 if (!objects.ContainsKey(link.Values[1]) || !objects.ContainsKey(link.Values[2]))

@@ -45,8 +45,6 @@ namespace PSSCommon
 		public void SetData<T>(ref T[] data, int num_verts)
 			where T : struct
 		{
-			List<VertexFormat> curverts = new List<VertexFormat>();
-			
 			if (VB == null || VB.VertexCount < num_verts)
 			{
 				if (VB != null) VB.Dispose();
@@ -60,8 +58,6 @@ namespace PSSCommon
 		public void SetData<T>(ref T[] data, int first_vert, int num_verts)
 			where T : struct
 		{
-			List<VertexFormat> curverts = new List<VertexFormat>();
-			
 			if (VB == null || VB.VertexCount < num_verts)
 			{
 				if (VB != null) VB.Dispose();

@@ -54,7 +54,7 @@ namespace PSSCommon {
 				return null;
 			}
 			if (samples.Count > 0 ) {
-				int wav = (int)(HSSystem.GenericPRNG.Next() % samples.Count);
+				int wav = HSSystem.GenericPRNG.Next() % samples.Count;
 				AudioInstance instance = AudioInstance.Create(samples[wav], this);
 				instancesPlaying++;
 				instance.Volume = Volume;
@@ -69,7 +69,7 @@ namespace PSSCommon {
 				return null;
 			}
 			if (samples.Count > 0) {
-				int wav = (int)(HSSystem.GenericPRNG.Next() % samples.Count);
+				int wav = HSSystem.GenericPRNG.Next() % samples.Count;
 				AudioInstance instance = AudioInstance.Create(samples[wav], this);
 				instancesPlaying++;
 				instance.Volume = Volume;

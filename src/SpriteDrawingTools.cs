@@ -195,8 +195,8 @@ namespace PSSCommon
 			}
 			
 			// Calc UVs and Vertices for end point of wipe sprite
-			Vector2 uvEndPoint = uvCentre + (float)endPoint.X * halfHorizUVDisp + (float)endPoint.Y * halfVertUVDisp;
-			endPoint = centre + (float)endPoint.X * halfHorizDisp + (float)endPoint.Y * halfVertDisp;
+			Vector2 uvEndPoint = uvCentre + endPoint.X * halfHorizUVDisp + endPoint.Y * halfVertUVDisp;
+			endPoint = centre + endPoint.X * halfHorizDisp + endPoint.Y * halfVertDisp;
 			
 			// Draw edges of quad up to start
 			// Quadrant 0
