@@ -10,7 +10,7 @@ namespace PSSCommon
 		public List<Entity> AllRenderableEntities = new List<Entity>();
 		private RenderSortComparer RenderSort = new RenderSortComparer();
 
-		public List<Entity>[] EntitiesByLayer = new List<Entity>[4];
+		public List<Entity>[] EntitiesByLayer = new List<Entity>[(int)Layers.NumLayers];
 		public delegate void UnhandledTouchHandler(TouchManager.Touch touch);
 		public bool AllowTouch = true;
 		
@@ -69,7 +69,7 @@ namespace PSSCommon
 		public EntityWorld ()
 		{
 			// Initialization
-			for (int i = 0; i < 4; ++i) {
+			for (int i = 0; i < (int)Layers.NumLayers; ++i) {
 				EntitiesByLayer[i] = new List<Entity>();
 			}
 		}
@@ -132,7 +132,7 @@ namespace PSSCommon
 		
 		public void Update()
 		{
-			for (int i = 0; i < 4; ++i) {
+			for (int i = 0; i < (int)Layers.NumLayers; ++i) {
 				foreach (Entity entity in EntitiesByLayer[i]) {
 					entity.Update();
 				}
@@ -147,7 +147,7 @@ namespace PSSCommon
 
 			totalRuntime += Time.FrameTime;
 			HandleTouchInput();
-			for (int i = 0; i < 4; ++i) {
+			for (int i = 0; i < (int)Layers.NumLayers; ++i) {
 				foreach (Entity entity in EntitiesByLayer[i]) {
 					entity.Simulate();
 				}
