@@ -80,7 +80,7 @@ public class DebugMenu
 			return;
 		}
 		
-		DebugTextManager.AddText( 16, 16 + (int)((1.0f - Visibility) * DisplayManager.MainDisplayHeight), "Debug menu", 0xFFFFFFFF );
+		DebugTextManager.AddText( 16, 16 + (int)((1.0f - Visibility) * DisplayManager.MainDisplayHeight), "Debug menu", Colours.White );
 	}
 }
 

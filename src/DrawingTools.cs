@@ -15,16 +15,16 @@ namespace PSSCommon
 
 			var verts = new VertexPCT[4];
 			verts[0].Position = new Vector3( 0.0f, 0.0f, 0.1f );
-			verts[0].Colour   = 0xffffffff;
+			verts[0].Colour   = Colours.White;
 			verts[0].TexCoords0  = new Vector2( 0.0f, 1.0f );
 			verts[1].Position = new Vector3( 1.0f, 0.0f, 0.1f );
-			verts[1].Colour   = 0xffffffff;
+			verts[1].Colour   = Colours.White;
 			verts[1].TexCoords0  = new Vector2( 1.0f, 1.0f );
 			verts[2].Position = new Vector3( 0.0f, 1.0f, 0.1f );
-			verts[2].Colour   = 0xffffffff;
+			verts[2].Colour   = Colours.White;
 			verts[2].TexCoords0  = new Vector2( 0.0f, 0.0f );
 			verts[3].Position = new Vector3( 1.0f, 1.0f, 0.1f );
-			verts[3].Colour   = 0xffffffff;
+			verts[3].Colour   = Colours.White;
 			verts[3].TexCoords0  = new Vector2( 1.0f, 0.0f );
 
 			BlitPrim.SetData( ref verts, 4 /*count*/ );
@@ -54,7 +54,7 @@ namespace PSSCommon
 			const float		LHS_U = 0.0f;
 			const float		LHS_V = 0.0f;
 			const float		UV_SIZ = 1.0f;
-			uint		RGBA = 0xffffffff;
+			uint		RGBA = Colours.White;
 			int idx = 0;
 			// top-left
 			cubeVerts[idx].Position = cornerPosWorld[0];
@@ -246,7 +246,7 @@ namespace PSSCommon
 			cornerPosWorld[6] =  halfX + halfY + halfZ;
 			cornerPosWorld[7] = -halfX + halfY + halfZ;
 
-			RGBA = 0xffffffff;
+			RGBA = Colours.White;
 			idx = 0;
 			wireCubeVerts[idx].Position = cornerPosWorld[0];
 			wireCubeVerts[idx].Colour   = RGBA;
@@ -432,7 +432,7 @@ namespace PSSCommon
 
 		public static void Draw3DQuad( Matrix4 matrix, Vector2 size, HSTexture tex, uint colour, Vector2 minUVs, Vector2 maxUVs )
 		{
-			if ( colour == 0xffffffff )
+			if ( colour == Colours.White )
 				Shader.ActiveShader = Shaders.Standard3DUnlit;
 			else
 				Shader.ActiveShader = Shaders.Font3D;
@@ -447,7 +447,7 @@ namespace PSSCommon
 
 		public static void Draw3DCube( Matrix4 matrix, Vector3 size, HSTexture tex, uint colour, Vector2 minUVs, Vector2 maxUVs )
 		{
-			if ( colour == 0xffffffff )
+			if ( colour == Colours.White )
 				Shader.ActiveShader = Shaders.Standard3DUnlit;
 			else
 				Shader.ActiveShader = Shaders.Font3D;

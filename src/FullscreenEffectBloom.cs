@@ -55,16 +55,16 @@ public class FullscreenEffectBloom : FullscreenEffect {
 		BlitPrim = new HSPrimitive(VertexPCT.Format, HSPrimitive.PrimitiveType.TriStrip);
 		VertexPCT[] verts = new VertexPCT[4];
 		verts[0].Position = new Sce.PlayStation.Core.Vector3(0, 0, 0.1f);
-		verts[0].Colour = 0xffffffff;
+		verts[0].Colour = Colours.White;
 		verts[0].TexCoords0 = new Vector2(0, 1);
 		verts[1].Position = new Sce.PlayStation.Core.Vector3(1, 0, 0.1f);
-		verts[1].Colour = 0xffffffff;
+		verts[1].Colour = Colours.White;
 		verts[1].TexCoords0 = new Vector2(1, 1);
 		verts[2].Position = new Sce.PlayStation.Core.Vector3(0, 1, 0.1f);
-		verts[2].Colour = 0xffffffff;
+		verts[2].Colour = Colours.White;
 		verts[2].TexCoords0 = new Vector2(0, 0);
 		verts[3].Position = new Sce.PlayStation.Core.Vector3(1, 1, 0.1f);
-		verts[3].Colour = 0xffffffff;
+		verts[3].Colour = Colours.White;
 		verts[3].TexCoords0 = new Vector2(1, 0);
 		BlitPrim.SetData(ref verts, 4);
 	}
@@ -124,7 +124,7 @@ public class FullscreenEffectBloom : FullscreenEffect {
 		Shader.ActiveShader.SetUniform(Shader.ShaderUniform.TexCoord1OffsetScale, tex1_offset_scale);
 		Shader.ActiveShader.SetUniform(Shader.ShaderUniform.FilterParams, new Vector2(BloomFactor, 0.0f));
 
-		BlitBuffer(OffscreenBuffer, fb_width, fb_height, original_fb.Width, original_fb.Height, 0xFFffffff);
+		BlitBuffer(OffscreenBuffer, fb_width, fb_height, original_fb.Width, original_fb.Height, Colours.White);
 
 		Renderer.Context.Enable(EnableMode.DepthTest);
 	}

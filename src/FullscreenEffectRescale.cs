@@ -30,16 +30,16 @@ namespace PSSCommon
             this.BlitPrim = new HSPrimitive(VertexPCT.Format, HSPrimitive.PrimitiveType.TriStrip);
             VertexPCT[] vpt = new VertexPCT[4];
             vpt[0].Position = new Vector3(0f, 0f, 0.1f);
-            vpt[0].Colour = uint.MaxValue;
+            vpt[0].Colour = Colours.White;
             vpt[0].TexCoords0 = new Vector2(0f, 1f);
             vpt[1].Position = new Vector3(1f, 0f, 0.1f);
-            vpt[1].Colour = uint.MaxValue;
+            vpt[1].Colour = Colours.White;
             vpt[1].TexCoords0 = new Vector2(1f, 1f);
             vpt[2].Position = new Vector3(0f, 1f, 0.1f);
-            vpt[2].Colour = uint.MaxValue;
+            vpt[2].Colour = Colours.White;
             vpt[2].TexCoords0 = new Vector2(0f, 0f);
             vpt[3].Position = new Vector3(1f, 1f, 0.1f);
-            vpt[3].Colour = uint.MaxValue;
+            vpt[3].Colour = Colours.White;
             vpt[3].TexCoords0 = new Vector2(1f, 0f);
             this.BlitPrim.SetData<VertexPCT>(ref vpt, 4);
         }
@@ -64,7 +64,7 @@ namespace PSSCommon
             RenderStateManager.SetDefault2DTransforms(frameBuffer.Width, frameBuffer.Height);
             Shader.ActiveShader = Shaders.Standard2D;
             Shader.ActiveShader.SetUniform(Shader.ShaderUniform.Texture0, 0, this.OffscreenBuffer);
-            Shader.ActiveShader.SetUniformCol(Shader.ShaderUniform.VertexColourModulate, uint.MaxValue);
+            Shader.ActiveShader.SetUniformCol(Shader.ShaderUniform.VertexColourModulate, Colours.White);
             Vector4 v = new Vector4(0f, 0f, ((float) width) / ((float) this.OffscreenBuffer.Width), ((float) height) / ((float) this.OffscreenBuffer.Height));
             Shader.ActiveShader.SetUniform(Shader.ShaderUniform.TexCoord0OffsetScale, v);
             Matrix4 mat = Matrix4.Scale((float) (DisplayManager.MainDisplayWidth - 1), (float) (DisplayManager.MainDisplayHeight - 1), 1f);

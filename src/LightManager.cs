@@ -75,9 +75,9 @@ public class LightManager
 	
 	public static LightSetup GetNoLightingSetup()
 	{
-		// Set the unlit shader to have an ambient colour of uint.MaxValue (i.e. white)
+		// Set the unlit shader to have a white ambient colour
 		LightSetup	ls = new LightSetup();
-		ls.AmbientCol = 0xFFFFFFFF;
+		ls.AmbientCol = Colours.White;
 		for( int dir_light = 0; dir_light < LightSetup.NumDirLights; dir_light++ )
 		{
 			ls.DirLightCol[dir_light] = 0x00000000;

@@ -955,19 +955,19 @@ namespace PSSCommon
                             for (int j = 2; j < current_vert_set; j++)
                             {
                                 verts[thisPart.NumVertices].Position = vertices.GetValuesAsVector3(vert_set[0] * 3);
-                                verts[thisPart.NumVertices].Colour = 0xffffffff;
+                                verts[thisPart.NumVertices].Colour = Colours.White;
                                 verts[thisPart.NumVertices].Normal = normals[valuesPerPolyNormal ? vert_set_indices[0] : vert_set[0]];
                                 verts[thisPart.NumVertices].TexCoords0 = uvs[0, valuesPerPolyUV[0] ? vert_set_indices[0] : vert_set[0]];
                                 verts[thisPart.NumVertices].TexCoords1 = uvs[1, valuesPerPolyUV[1] ? vert_set_indices[0] : vert_set[0]];
                                 thisPart.NumVertices++;
                                 verts[thisPart.NumVertices].Position = vertices.GetValuesAsVector3(vert_set[j - 1] * 3);
-                                verts[thisPart.NumVertices].Colour = 0xffffffff;
+                                verts[thisPart.NumVertices].Colour = Colours.White;
                                 verts[thisPart.NumVertices].Normal = normals[valuesPerPolyNormal ? vert_set_indices[j - 1] : vert_set[j - 1]];
                                 verts[thisPart.NumVertices].TexCoords0 = uvs[0, valuesPerPolyUV[0] ? vert_set_indices[j - 1] : vert_set[j - 1]];
                                 verts[thisPart.NumVertices].TexCoords1 = uvs[1, valuesPerPolyUV[1] ? vert_set_indices[j - 1] : vert_set[j - 1]];
                                 thisPart.NumVertices++;
                                 verts[thisPart.NumVertices].Position = vertices.GetValuesAsVector3(vert_set[j] * 3);
-                                verts[thisPart.NumVertices].Colour = 0xffffffff;
+                                verts[thisPart.NumVertices].Colour = Colours.White;
                                 verts[thisPart.NumVertices].Normal = normals[valuesPerPolyNormal ? vert_set_indices[j] : vert_set[j]];
                                 verts[thisPart.NumVertices].TexCoords0 = uvs[0, valuesPerPolyUV[0] ? vert_set_indices[j] : vert_set[j]];
                                 verts[thisPart.NumVertices].TexCoords1 = uvs[1, valuesPerPolyUV[1] ? vert_set_indices[j] : vert_set[j]];
@@ -1414,7 +1414,7 @@ namespace PSSCommon
                     // f v/vt/vn (one for each edge, v/vt/vn and closing v/vt/vn)
                     indexes = DecomposeOBJIndexString(list[1]);
 
-                    uint col = 0xffffffff;
+                    uint col = Colours.White;
                     VertexPCNT thisv = new VertexPCNT();
                     thisv.Position = w_positions[indexes[0]];
                     thisv.Colour = col;

@@ -114,7 +114,7 @@ namespace PSSCommon
 				{
 					Shader.ActiveShader = Shaders.Standard2D;
 					Shader.ActiveShader.SetUniform(Shader.ShaderUniform.Texture0, 0, CompositeCache);
-					Shader.ActiveShader.SetUniformCol(Shader.ShaderUniform.VertexColourModulate, 0xFFFFFFFF);
+					Shader.ActiveShader.SetUniformCol(Shader.ShaderUniform.VertexColourModulate, Colours.White);
 					
 					var TexCoordTransform = new Vector4(0,0,1,1);
 					Shader.ActiveShader.SetUniform(Shader.ShaderUniform.TexCoord0OffsetScale, TexCoordTransform);
@@ -208,16 +208,16 @@ namespace PSSCommon
 				CompositeCachePrim = new HSPrimitive(VertexPCT.Format, HSPrimitive.PrimitiveType.TriStrip);
 				VertexPCT[] verts = new VertexPCT[4];
 				verts[0].Position = new Vector3(0, 0, 0.1f);
-				verts[0].Colour = 0xFFFFFFFF;
+				verts[0].Colour = Colours.White;
 				verts[0].TexCoords0 = new Vector2(0, 1);
 				verts[1].Position = new Vector3(1, 0, 0.1f);
-				verts[1].Colour = 0xFFFFFFFF;
+				verts[1].Colour = Colours.White;
 				verts[1].TexCoords0 = new Vector2(1, 1);
 				verts[2].Position = new Vector3(0, 1, 0.1f);
-				verts[2].Colour = 0xFFFFFFFF;
+				verts[2].Colour = Colours.White;
 				verts[2].TexCoords0 = new Vector2(0, 0);
 				verts[3].Position = new Vector3(1, 1, 0.1f);
-				verts[3].Colour = 0xFFFFFFFF;
+				verts[3].Colour = Colours.White;
 				verts[3].TexCoords0 = new Vector2(1, 0);
 				CompositeCachePrim.SetData(ref verts, 4);
 			}

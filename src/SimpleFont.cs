@@ -163,7 +163,7 @@ namespace PSSCommon
             {
                 Glyph nbspGlyph = new Glyph();
                 Glyph spaceGlyph;
-                if (newFont.Glyphs.TryGetValue(0x20, out spaceGlyph))
+                if (newFont.Glyphs.TryGetValue(' ', out spaceGlyph))
                 {
                     nbspGlyph.Code = spaceGlyph.Code;
                     nbspGlyph.X = spaceGlyph.X;
@@ -221,7 +221,7 @@ namespace PSSCommon
             }
         }
 
-        public void DrawText(string message, float x, float y, float z = 0f, uint colour = 0xffffffff, float scale = 1f, float aspect = 1f)
+        public void DrawText(string message, float x, float y, float z = 0f, uint colour = Colours.White, float scale = 1f, float aspect = 1f)
         {
             this.DrawText(Matrix4.Identity, message, x, y, z, colour, scale, aspect);
         }
@@ -240,7 +240,7 @@ namespace PSSCommon
             bool anyGlyphs = false;
             foreach (Glyph glyph in this.GlyphsInString(message))
             {
-                if (glyph.Code != 0x20)
+                if (glyph.Code != ' ')
                 {
                     int page = glyph.Page;
                     Vector4 characterUVs = this.GetCharacterUVs(glyph);
@@ -252,27 +252,27 @@ namespace PSSCommon
                     int vertexIndex = pageVertexEnds[page];
                     vpt[vertexIndex].Position = v;
                     vpt[vertexIndex].TexCoords0 = characterUVs.Xy;
-                    vpt[vertexIndex].Colour = uint.MaxValue;
+                    vpt[vertexIndex].Colour = Colours.White;
                     vertexIndex++;
                     vpt[vertexIndex].Position = v + right;
                     vpt[vertexIndex].TexCoords0 = characterUVs.Zy;
-                    vpt[vertexIndex].Colour = uint.MaxValue;
+                    vpt[vertexIndex].Colour = Colours.White;
                     vertexIndex++;
                     vpt[vertexIndex].Position = v + down;
                     vpt[vertexIndex].TexCoords0 = characterUVs.Xw;
-                    vpt[vertexIndex].Colour = uint.MaxValue;
+                    vpt[vertexIndex].Colour = Colours.White;
                     vertexIndex++;
                     vpt[vertexIndex].Position = v + right;
                     vpt[vertexIndex].TexCoords0 = characterUVs.Zy;
-                    vpt[vertexIndex].Colour = uint.MaxValue;
+                    vpt[vertexIndex].Colour = Colours.White;
                     vertexIndex++;
                     vpt[vertexIndex].Position = v + down;
                     vpt[vertexIndex].TexCoords0 = characterUVs.Xw;
-                    vpt[vertexIndex].Colour = uint.MaxValue;
+                    vpt[vertexIndex].Colour = Colours.White;
                     vertexIndex++;
                     vpt[vertexIndex].Position = (v + right) + down;
                     vpt[vertexIndex].TexCoords0 = characterUVs.Zw;
-                    vpt[vertexIndex].Colour = uint.MaxValue;
+                    vpt[vertexIndex].Colour = Colours.White;
                     vertexIndex++;
                     pageVertexEnds[page] = vertexIndex;
                     anyGlyphs = true;
@@ -349,13 +349,13 @@ namespace PSSCommon
                     {
                         yield return glyph;
                     }
-                    else if (this.Glyphs.TryGetValue(0x3f, out glyph))
+                    else if (this.Glyphs.TryGetValue('?', out glyph))
                     {
                         yield return glyph;
                     }
                     else
                     {
-                        yield return this.Glyphs[0x20];
+                        yield return this.Glyphs[' '];
                     }
                     i++;
                 }

@@ -40,7 +40,7 @@ namespace PSSCommon
 			float ty = 0.5f / Texture[0].Height;			
 			float tu = 1.0f / 3.0f;
 			
-			uint c = 0xffffffff;
+			uint c = Colours.White;
 			
 			int i = 0;
 			vx[i].Position = pos[4];
@@ -251,7 +251,7 @@ namespace PSSCommon
 			RenderStateManager.SetWorldMatrix(ref identity);
 			RenderStateManager.SetViewMatrix(ref skyView);
 			RenderStateManager.EnableForceZWrite();
-			Shader.ActiveShader.SetUniformCol(Shader.ShaderUniform.VertexColourModulate, 0xffffffff);
+			Shader.ActiveShader.SetUniformCol(Shader.ShaderUniform.VertexColourModulate, Colours.White);
 			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.TexCoord0OffsetScale, new Vector4(0, 0, 1, 1));
 			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.Texture0, 0, Texture[0]);
 			Prim.Render(0, 18);

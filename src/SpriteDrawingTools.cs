@@ -115,7 +115,7 @@ namespace PSSCommon
 				// do nothing
 				return;
 			}
-			else if ( angle >= 6.282185307132089 )
+			else if ( angle >= Math.PI * 2.0 - 0.001 )
 			{
 				// not actually a wipe - just draw sprite normally so no dodgy edges
 				DrawSprite( centrePos, size, spriteXIndex, spriteYIndex, col );
@@ -350,7 +350,7 @@ namespace PSSCommon
 				RenderStateManager.SetWorldMatrix( ref drawMat );
 				LightManager.SetLightUniformsForNoLighting();
 				Shader.ActiveShader.SetUniform( Shader.ShaderUniform.Texture0, 0, tex );
-				Shader.ActiveShader.SetUniformCol( Shader.ShaderUniform.VertexColourModulate, 0xffffffff );
+				Shader.ActiveShader.SetUniformCol( Shader.ShaderUniform.VertexColourModulate, Colours.White );
 				Shader.ActiveShader.SetUniform( Shader.ShaderUniform.TexCoord0OffsetScale, new Vector4( 0.0f, 0.0f, 1.0f, 1.0f ) );
 
 				prim.Render();
@@ -367,7 +367,7 @@ namespace PSSCommon
 				Shader.ActiveShader = Shaders.Standard2D;				
 				RenderStateManager.SetWorldMatrix2D( ref drawMat );
 				Shader.ActiveShader.SetUniform( Shader.ShaderUniform.Texture0, 0, tex );
-				Shader.ActiveShader.SetUniformCol( Shader.ShaderUniform.VertexColourModulate, 0xffffffff );
+				Shader.ActiveShader.SetUniformCol( Shader.ShaderUniform.VertexColourModulate, Colours.White );
 				Shader.ActiveShader.SetUniform( Shader.ShaderUniform.TexCoord0OffsetScale, new Vector4( 0.0f, 0.0f, 1.0f, 1.0f ) );
 
 				prim.Render();
