@@ -247,9 +247,9 @@ namespace PSSCommon
         /// <returns></returns>
         public int GetVertCount()
         {
-            int num = 0;
-            foreach (ModelPart part in Parts) num += part.ModelPrim.GetVertCount();
-            return num;
+            int count = 0;
+            foreach (ModelPart part in Parts) count += part.ModelPrim.GetVertCount();
+            return count;
         }
 
         public void DisableDepthWrites()
