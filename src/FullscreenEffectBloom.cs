@@ -76,6 +76,8 @@ public class FullscreenEffectBloom : FullscreenEffect {
 			return;
 		}
 
+		Sce.PlayStation.Core.Imaging.ImageRect screen_viewport = Renderer.Context.GetViewport();
+
 		Width = Math.Min(Math.Max(Width, 2), MaxWidth);
 		Height = Math.Min(Math.Max(Height, 2), MaxHeight);
 
@@ -114,7 +116,7 @@ public class FullscreenEffectBloom : FullscreenEffect {
 		GaussianBlur();
 
 		Renderer.Context.SetFrameBuffer(original_fb);
-		Renderer.Context.SetViewport(0, 0, original_fb.Width, original_fb.Height);
+		Renderer.Context.SetViewport(screen_viewport.X, screen_viewport.Y, screen_viewport.Width, screen_viewport.Height);
 		RenderStateManager.SetDefault2DTransforms(original_fb.Width, original_fb.Height);
 
 		Shader.ActiveShader = Shaders.BloomMerge;
@@ -159,12 +161,12 @@ public class FullscreenEffectBloom : FullscreenEffect {
 		// render this buffer blurring into the other
 		for (int i = 0; i < NumPasses; i++) {
 			Renderer.Context.SetFrameBuffer(BloomFB[1]);
-			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.BlurAxis, new Vector2(blur_size / Width, 0.0f));
+			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.BlurAxis, new Vector2(blur_size / BloomBuffer[0].Width, 0.0f));
 			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.Texture0, 0, BloomBuffer[0]);
 			BlitPrim.Render();
 
 			Renderer.Context.SetFrameBuffer(BloomFB[0]);
-			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.BlurAxis, new Vector2(0.0f, blur_size / Height));
+			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.BlurAxis, new Vector2(0.0f, blur_size / BloomBuffer[0].Height));
 			Shader.ActiveShader.SetUniform(Shader.ShaderUniform.Texture0, 0, BloomBuffer[1]);
 			BlitPrim.Render();
 

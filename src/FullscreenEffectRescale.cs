@@ -46,6 +46,7 @@ namespace PSSCommon
 
         public override void Render(FullscreenEffect.RenderSceneContentsDelegate render_delegate)
         {
+            ImageRect viewport = Renderer.Context.GetViewport();
             this.Width = Math.Min(Math.Max(this.Width, 2), this.MaxWidth);
             this.Height = Math.Min(Math.Max(this.Height, 2), this.MaxHeight);
             int width = this.Width;
@@ -60,7 +61,7 @@ namespace PSSCommon
             RenderStateManager.InvalidateAllCachedState();
             render_delegate();
             Renderer.Context.SetFrameBuffer(frameBuffer);
-            Renderer.Context.SetViewport(0, 0, frameBuffer.Width, frameBuffer.Height);
+            Renderer.Context.SetViewport(viewport.X, viewport.Y, viewport.Width, viewport.Height);
             RenderStateManager.SetDefault2DTransforms(frameBuffer.Width, frameBuffer.Height);
             Shader.ActiveShader = Shaders.Standard2D;
             Shader.ActiveShader.SetUniform(Shader.ShaderUniform.Texture0, 0, this.OffscreenBuffer);

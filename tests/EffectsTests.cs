@@ -109,8 +109,12 @@ namespace PSSCommon.Tests
 			Assert.Equal(960, gc.Viewport.Width);
 			Assert.Equal(new Vector4(0, 0, 1, 1), Setup.ProgramOf(Shaders.GaussianBlur).UniformValues["TexCoord0OffsetScale"]);
 			bloom.Width = 128;	// a smaller blur target: the blur reads only the part of the buffer in use
+			bloom.Height = 64;
+			gc.SetViewport(0, 0, 480, 272);	// the caller's viewport: the merge draws into it and leaves it set
 			bloom.Render(() => { });
-			Assert.Equal(new Vector4(0, 0, 0.5f, 1), Setup.ProgramOf(Shaders.GaussianBlur).UniformValues["TexCoord0OffsetScale"]);
+			Assert.Equal(new Vector4(0, 0, 0.5f, 0.5f), Setup.ProgramOf(Shaders.GaussianBlur).UniformValues["TexCoord0OffsetScale"]);
+			Assert.Equal(new Vector2(0, 2.0f / 128), Setup.ProgramOf(Shaders.GaussianBlur).UniformValues["BlurAxis"]);	// the last pass's 2 texels of the buffer
+			Assert.Equal(272, gc.Viewport.Height);
 
 			bloom.Active = false;
 			draws = gc.Draws.Count;
@@ -126,6 +130,7 @@ namespace PSSCommon.Tests
 			Assert.Same(Setup.ProgramOf(Shaders.Standard2D), gc.Draws[gc.Draws.Count - 1].Program);
 			Assert.Equal(new Vector4(0, 0, 1, 2 / 272f), Setup.ProgramOf(Shaders.Standard2D).UniformValues["TexCoord0OffsetScale"]);
 			Assert.Same(gc.Screen, gc.GetFrameBuffer());
+			Assert.Equal(272, gc.Viewport.Height);
 		}
 	}
 }
