@@ -35,19 +35,19 @@ namespace PSSCommon
 			smoothedAcc = (smoothedAcc * decayRate) + (acceleration * oneMinusDecay);
 			
 			const float MIN_VALUE_FOR_DETERMINING_ORIENTATION = 0.8f;
-			if( acceleration.X > MIN_VALUE_FOR_DETERMINING_ORIENTATION )
+			if( smoothedAcc.X > MIN_VALUE_FOR_DETERMINING_ORIENTATION )
 			{
 				orientation = DisplayManager.DeviceOrientation.PortraitRev;
 			}
-			else if( acceleration.X < -MIN_VALUE_FOR_DETERMINING_ORIENTATION )
+			else if( smoothedAcc.X < -MIN_VALUE_FOR_DETERMINING_ORIENTATION )
 			{
 				orientation = DisplayManager.DeviceOrientation.Portrait;
 			}
-			else if( acceleration.Y < -MIN_VALUE_FOR_DETERMINING_ORIENTATION )
+			else if( smoothedAcc.Y < -MIN_VALUE_FOR_DETERMINING_ORIENTATION )
 			{
 				orientation = DisplayManager.DeviceOrientation.Landscape;
 			}
-			else if( acceleration.Y > MIN_VALUE_FOR_DETERMINING_ORIENTATION )
+			else if( smoothedAcc.Y > MIN_VALUE_FOR_DETERMINING_ORIENTATION )
 			{
 				orientation = DisplayManager.DeviceOrientation.LandscapeRev;
 			}

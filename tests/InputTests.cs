@@ -135,10 +135,15 @@ namespace PSSCommon.Tests
 			foreach (var pair in cases)
 			{
 				Motion.SetData(new MotionData { Acceleration = pair.Key, AngularVelocity = Vector3.UnitZ });
-				AccelerometerManager.Update();
+				for (int i = 0; i < 10; i++)
+					AccelerometerManager.Update();
 				Assert.Equal(pair.Value, AccelerometerManager.orientation);
 				Assert.Equal(pair.Key.X, AccelerometerManager.acceleration.X);
 			}
+			// the orientation follows the smoothed reading: one spike past a threshold keeps it
+			Motion.SetData(new MotionData { Acceleration = new Vector3(0.9f, 0, 0) });
+			AccelerometerManager.Update();
+			Assert.Equal(Orientation.Landscape, AccelerometerManager.orientation);
 			// a reading under every threshold keeps the orientation
 			Motion.SetData(new MotionData { Acceleration = new Vector3(0.5f, 0.5f, 0) });
 			AccelerometerManager.Update();

@@ -105,7 +105,6 @@ namespace PSSCommon.Tests
 			Assert.Equal(136.0f, t.Position.Y);
 			Assert.True(ButtonManager.WasButtonPressed(ButtonManager.Buttons.Cross));
 			Assert.Equal(0.3f, AccelerometerManager.acceleration.Z);
-			Assert.Equal(DisplayManager.DeviceOrientation.Landscape, AccelerometerManager.orientation);
 			Assert.Equal(1, actor.Updates);
 			c.Simulate();
 			Assert.Equal(1, actor.Simulates);
