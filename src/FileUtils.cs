@@ -24,7 +24,7 @@ namespace PSSCommon
 
         public static string ChangeExtension(string filename, string new_extension)
         {
-            if (filename.Contains("."))
+            if (filename.LastIndexOf('.') > filename.LastIndexOf('/'))
             {
                 filename = filename.Substring(0, filename.LastIndexOf('.'));
             }

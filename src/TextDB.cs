@@ -28,6 +28,7 @@ namespace PSSCommon
 			// header line should be #Header,English,French,Italian,German,Spanish
 			List<string>			languagesInFile = new List<string>();
 			
+			using ( file )
 			while ( !file.EndOfStream )
 			{
 				// Read line

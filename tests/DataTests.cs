@@ -31,9 +31,11 @@ namespace PSSCommon.Tests
 			Assert.Equal("?NT:FR?", db.GetString("EnglishUK", "FR"));
 			Assert.Equal("\"Fancy\" - dash...", db.GetString("French", "FR"));
 			Assert.Equal("?NOPE?", db.GetString("French", "NOPE"));
+			using (File.Open(csv, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }	// the load closed the file
 
 			File.WriteAllText(csv, "HELLO,Hello\n#Header,EnglishUK\n");
 			Assert.ThrowsAny<Exception>(() => TextDB.LoadFromCSV(csv));
+			using (File.Open(csv, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
 		}
 
 		[Fact]
@@ -192,6 +194,7 @@ namespace PSSCommon.Tests
 
 			Assert.Equal("a.b/c.png", FileUtils.ChangeExtension("a.b/c.bmp", "png"));
 			Assert.Equal("a/c", FileUtils.ChangeExtension("a/c.bmp", ""));
+			Assert.Equal("a.b/c.png", FileUtils.ChangeExtension("a.b/c", "png"));
 			Assert.Equal("a/b", FileUtils.GetDirectoryName("a/b/c.png"));
 			Assert.Equal("", FileUtils.GetDirectoryName("c.png"));
 			Assert.Equal("/Application/shader.cgx", FileUtils.GetResourcePath("shader", "cgx"));
