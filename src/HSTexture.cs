@@ -112,6 +112,8 @@ namespace PSSCommon
 			texture.memory = texture.Width * texture.Height;
 			if(format != PixelFormat.LuminanceAlpha)
 				texture.memory *= 4;
+			else
+				texture.memory *= 2;
 			TotalMemoryUsed += texture.memory;
 
 			// register ourselves in the current asset set

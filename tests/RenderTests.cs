@@ -84,7 +84,7 @@ namespace PSSCommon.Tests
 			Assert.Equal(before + 16 * 8 * 4, HSTexture.TotalMemoryUsed);
 			HSTexture ao = HSTexture.LoadFromPNG(dir + "/wall_ao.png");
 			Assert.Equal(PixelFormat.LuminanceAlpha, ao.PSSTexture.Format);
-			Assert.Equal(before + 16 * 8 * 5, HSTexture.TotalMemoryUsed);
+			Assert.Equal(before + 16 * 8 * 6, HSTexture.TotalMemoryUsed);	// luminance-alpha: 2 bytes a pixel
 
 			tex.Bind(1);
 			Assert.Same(tex.PSSTexture, Renderer.Context.Textures[1]);
