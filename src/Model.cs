@@ -400,7 +400,8 @@ namespace PSSCommon
                 }
                 else
                     file.ReadSingle();
-                part.DisableDepthWrite = file.ReadInt32() == 0 ? false : true;
+                if (fileVersion > MinSupportedBinaryFileVersion)
+                    part.DisableDepthWrite = file.ReadInt32() == 0 ? false : true;
                 // Load textures (could be an AO map, diffuse and bump texture indicated by paths. They can both be null
                 string tex = file.ReadString();
                 if (tex.Length > 0)
@@ -916,7 +917,7 @@ namespace PSSCommon
                             int matId = mat_ids[current_poly % mat_ids.Length];
 
                             // Build an identifier key based upon the texture and material ID - 24b tex id and 16b material id would be better
-                            uint thisPartcode = (uint)(texId << 16 | matId);
+                            uint thisPartcode = (uint)(texId << 16 | (matId & 0xFFFF));
 
                             FBXGeometryPart thisPart = null;
                             if (meshParts.ContainsKey(thisPartcode))

@@ -116,6 +116,12 @@ namespace PSSCommon.Tests
 			File.WriteAllText(dir + "/half.obj", "mtllib m.mtl\nv 0 0 0\nv 0.5 0 0\nv 0 0.5 0\nvt 0 0\nvt 1 0\nvt 0 0.25\nusemtl m\nf 1/1 2/2 3/3\n");
 			Setup.InCulture("de-DE", () => box = Model.Load(dir + "/half"));
 			Assert.Equal(new Vector3(0.5f, 0.5f, 0), box.maxBounds);
+
+			// texture ids by polygon and no material ids: a part for each texture
+			Setup.Png(dir + "/cube.png");
+			File.WriteAllText(dir + "/tex.fbx", File.ReadAllText("/Application/cube.fbx").Replace("LayerElementMaterial", "LayerElementTexture")
+				.Replace("Materials: *6 {\n\t\t\t\ta: 0,1,1,1,1,1", "TextureId: *6 {\n\t\t\t\ta: 0,-1,-1,-1,-1,-1").Replace("C: \"OO\",300,200", "C: \"OO\",400,200"));
+			Assert.Equal(new[] { false, true }, Model.LoadFromFBX(dir + "/tex").Parts.Select(p => p.DiffuseTex == null).OrderBy(b => b));
 		}
 
 		[Fact]
@@ -145,6 +151,26 @@ namespace PSSCommon.Tests
 			BitConverter.GetBytes(1005).CopyTo(data, 0);
 			File.WriteAllBytes(dir + "/future.bin", data);
 			Assert.Null(Model.ReadFromBinary(dir + "/future.bin"));
+
+			// version 1003 parts have no name and no depth-write flag
+			using (BinaryWriter old = new BinaryWriter(File.Create(dir + "/old.bin")))
+			{
+				old.Write(1003);
+				old.Write("old");
+				for (int i = 0; i < 6; i++) old.Write(0.0f);
+				old.Write(1);
+				old.Write(0u);
+				old.Write(-1.0f);
+				old.Write(""); old.Write(""); old.Write("");
+				for (int i = 0; i < 6; i++) old.Write(0.0f);
+				old.Write(1);
+				for (int i = 0; i < 10; i++) old.Write(i + 1.0f);
+				old.Write(Colours.White);
+				for (int i = 0; i < 5; i++) old.Write(0);
+			}
+			Model.ModelPart oldPart = Assert.Single(Model.ReadFromBinary(dir + "/old.bin").Parts);
+			Assert.Equal(new Vector3(1, 2, 3), oldPart.VertCopy[0].Position);
+			Assert.Equal(Colours.White, oldPart.VertCopy[0].Colour);
 
 			File.Copy("/Application/cube.fbx", dir + "/cube.fbx");
 			Setup.Png(dir + "/cube.png");
