@@ -76,7 +76,7 @@ public class FullscreenEffectBloom : FullscreenEffect {
 			return;
 		}
 
-		Sce.PlayStation.Core.Imaging.ImageRect screen_viewport = Renderer.Context.GetViewport();
+		ImageRect screen_viewport = Renderer.Context.GetViewport();
 
 		Width = Math.Min(Math.Max(Width, 2), MaxWidth);
 		Height = Math.Min(Math.Max(Height, 2), MaxHeight);
